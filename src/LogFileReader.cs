@@ -238,6 +238,57 @@ namespace Rendario.Infra.LogReader
             }
         }
 
+        /// <summary>
+        /// Open a log file into this reader. A file of the same name, ignoring case, that is open
+        /// already is returned as it is. Its messages show from the next Refresh on.
+        /// </summary>
+        public unsafe LogFile OpenLogFile(String fileName)
+        {
+            lock (m_syncObject)
+            {
+                LogFile logFile = FindLogFile(fileName);
+                if (logFile != null)
+                {
+                    return logFile;
+                }
+                UInt16 fileId;
+                LogReaderAPI.LogFile* nativeFile = LogReaderAPI.LogFileReader_OpenLogFile(m_logFileReader, fileName, out fileId);
+                if (nativeFile == null)
+                {
+                    throw new LogReaderException("Cannot open log file " + fileName);
+                }
+                logFile = new LogFile(nativeFile, fileName, fileId);
+                m_fileIdToLogFiles.Add(fileId, logFile);
+                logFile.SetFilter(m_filter.GetFilter(logFile));
+                return logFile;
+            }
+        }
+
+        /// <summary>
+        /// Read the open files anew and rebuild the filtered message list.
+        /// </summary>
+        /// <param name="currentIndex">index of the current row</param>
+        /// <param name="topIndex">index of the top row</param>
+        /// <returns>where the messages at both indexes stand now, -1 when they are gone</returns>
+        public unsafe RefreshResult Refresh(int currentIndex, int topIndex)
+        {
+            lock (m_syncObject)
+            {
+                LogMessage current = GetMessage(currentIndex);
+                LogMessage top = GetMessage(topIndex);
+
+                ProgressManagedCallback callback = new ProgressManagedCallback(ProgressFunc);
+                bool newItemsAdded;
+                bool hasChanges;
+                m_numOfMessages = LogReaderAPI.LogFileReader_Refresh(m_logFileReader, callback, out newItemsAdded, out hasChanges);
+                GC.KeepAlive(callback);
+
+                int newCurrentIndex = current.IsNull ? -1 : MessageIdToIndex(current.MessageID);
+                int newTopIndex = top.IsNull ? -1 : MessageIdToIndex(top.MessageID);
+                return new RefreshResult(currentIndex, newCurrentIndex, topIndex, newTopIndex, m_numOfMessages, newItemsAdded, hasChanges);
+            }
+        }
+
         public unsafe LogMessage GetMessage(int index)
         {
             LinkedListNode<LogMessage> node = null;
