@@ -65,7 +65,7 @@ namespace Rendario.Infra.LogReader
                 else
                 {
                     // Undo, meaning all messages excluded.
-                    result = null;
+                    result = new SvrCatEmptyFilter(FilterType.Exclude);
                 }
             }
             else if(0u == theSumOfMasks)
@@ -75,7 +75,7 @@ namespace Rendario.Infra.LogReader
                 {
                     // All severities turned off, no matter what categories,
                     // everything's excluded.
-                    result = null;
+                    result = new SvrCatEmptyFilter(FilterType.Exclude);
                 }
                 else
                 {
@@ -167,9 +167,9 @@ namespace Rendario.Infra.LogReader
             get
             {
                 UInt32 result = m_allCategoriesMask;
-                // TryGetValue writes its out value even when the key is absent, so the result is
-                // whatever it writes in that case, not the value assigned above.
-                m_masks.TryGetValue(severityId, out result);
+                // An unknown severity reads as the mask of all categories.
+                if (!m_masks.TryGetValue(severityId, out result))
+                    result = m_allCategoriesMask;
                 return result;
             }
             set
