@@ -374,11 +374,11 @@ namespace Rendario.Infra.LogReader
         {
             // Goes through the cache, so testing a filter can evict another cached message.
             LogMessage message = GetMessage(index);
-            if (message != null)
+            if (!message.IsNull)
             {
                 return message.TestFilter(filter);
             }
-            // An index with no message counts as not matching.
+            // An index with no message, or one from an unknown file, counts as not matching.
             return false;                
         }
         /// <param name="current"> current position</param>

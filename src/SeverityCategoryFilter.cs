@@ -481,8 +481,8 @@ namespace Rendario.Infra.LogReader
                     {
                         // see if it's new
                         thisPidTids = null;
-                        // The updated flag is raised only when a pair is not already present in
-                        // the current table.
+                        // The updated flag is raised when a pair is not already present in the
+                        // current table, or below when the table loses a process or pair.
                         if (m_pidTids.TryGetValue(entry.Item1, out thisPidTids)
                         && null != thisPidTids)
                         {
@@ -504,6 +504,8 @@ namespace Rendario.Infra.LogReader
                     }
                     // The old table is replaced, not merged, so any process missing from value
                     // loses its thread entries.
+                    if (newMap.Count != m_pidTids.Count || value.Count != m_pidTids.Values.Sum(pairs => pairs.Count))
+                        m_updated = true;
                     m_pidTids = newMap;
                 }
                 else
@@ -884,7 +886,7 @@ namespace Rendario.Infra.LogReader
                 }
                 finally
                 {
-                    m_nregex.Dispose();
+                    m_nregex?.Dispose();
                 }
             }
         }

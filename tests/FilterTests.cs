@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using Xunit;
 
 namespace Rendario.Infra.LogReader.Tests
@@ -110,6 +112,13 @@ namespace Rendario.Infra.LogReader.Tests
             Assert.Equal(new[] { false, true }, msgs.Select(new MessageTextFilter("job.1", false, false, FilterType.Include).Evaluate));
             Assert.Equal(new[] { false, true }, msgs.Select(new MessageTextFilter("job", true, false, FilterType.Include).Evaluate));
             Assert.Equal(new[] { true, false }, msgs.Select(new OriginatorTextFilter("ENGINE", false, false, FilterType.Include).Evaluate));
+
+            DataContractSerializer serializer = new DataContractSerializer(typeof(MessageTextFilter));
+            MemoryStream stream = new MemoryStream();
+            serializer.WriteObject(stream, new MessageTextFilter("job", true, false, FilterType.Include));
+            stream.Position = 0;
+            using (MessageTextFilter restored = (MessageTextFilter)serializer.ReadObject(stream))
+                Assert.Equal(new[] { false, true }, msgs.Select(restored.Evaluate));
         }
 
         private sealed class TaggedFilter : LogFilter
