@@ -709,7 +709,7 @@ namespace Rendario.Infra.LogReader
         /// <summary>
         /// The owned native object.
         /// </summary>
-        private unsafe std.fs* m_native;
+        private unsafe std.regex* m_native;
 
         private void DisposeManaged()
         {
@@ -720,22 +720,22 @@ namespace Rendario.Infra.LogReader
         {
             // The pointer is read once and nulled after release, so a second release call does
             // nothing.
-            std.fs* native = m_native;
+            std.regex* native = m_native;
             if (native != null)
             {
-                Module1.bil(native);
-                // The native object is released through Module1.bil before its memory is freed.
-                Module1.delete((void*)native, 40ul);
+                Module1.destroy(native);
+                // The native object is released through Module1.destroy before its memory is freed.
+                Module1.delete(native, 40ul);
                 m_native = null;
             }
         }
 
-        public static unsafe std.fs* op_MemberSelection(NativeHandle handle)
+        public static unsafe std.regex* op_MemberSelection(NativeHandle handle)
         {
             return handle.m_native;
         }
 
-        internal static unsafe std.fs* op_PointerDereference(NativeHandle handle)
+        internal static unsafe std.regex* op_PointerDereference(NativeHandle handle)
         {
             return handle.m_native;
         }

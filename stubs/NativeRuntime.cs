@@ -1,10 +1,10 @@
-// Stand-ins for the native runtime pieces NativeHandle names: std.fs, the native regex object, and
-// Module1.bil / Module1.delete, its destructor and its free. Nothing in this build creates one.
+// Stand-ins for the native runtime pieces NativeHandle names: std.regex, the native regex object,
+// and Module1.destroy / Module1.delete, its destructor and its free. Nothing in this build creates one.
 using System.Runtime.InteropServices;
 
 namespace std
 {
-    internal struct fs
+    internal struct regex
     {
     }
 }
@@ -12,7 +12,7 @@ namespace std
 internal static unsafe class Module1
 {
     /// <summary>Destructor of the native regex object, which holds nothing here.</summary>
-    internal static void bil(std.fs* native)
+    internal static void destroy(std.regex* native)
     {
     }
 
