@@ -212,8 +212,7 @@ namespace Rendario.Infra.LogReader
                 // free.
                 if (m_logFileReader != null)
                 {
-                    LogReaderAPI.LogFileReader* inputPtr = m_logFileReader;
-                    LogReaderAPI.LogFileReader_Free((IntPtr)inputPtr);
+                    LogReaderAPI.LogFileReader_Free((IntPtr)m_logFileReader);
                     m_logFileReader = null;
                 }
             }
@@ -305,8 +304,7 @@ namespace Rendario.Infra.LogReader
                         if (!node.Value.IsNull)
                         {
 
-                            LogMessage limsg = node.Value;
-                            if (LogReaderAPI.LogFileReader_ValidateMessage(m_logFileReader, index, limsg.MessageID))
+                            if (LogReaderAPI.LogFileReader_ValidateMessage(m_logFileReader, index, node.Value.MessageID))
                             {
                                 ///* Maintain the LRU order
                                 ///*******************************************************
@@ -342,16 +340,13 @@ namespace Rendario.Infra.LogReader
                     ///*******************************************************
                     if (m_msgQueue.Count >= m_logMessageCacheSize)
                     {
-                        LogMessage lmsg = m_msgQueue.First.Value;
-                        m_msgCache.Remove((int)lmsg.MessageIndex);
+                        m_msgCache.Remove((int)m_msgQueue.First.Value.MessageIndex);
                         m_msgQueue.RemoveFirst();
                     }
                     ///*******************************************************
-                    LinkedListNode<LogMessage> node2 = m_msgQueue.AddLast(message);
-
                     // Dictionary.Add throws ArgumentException if the index is still a key. The
                     // stale-entry path above removes the key first.
-                    m_msgCache.Add(index, node2);
+                    m_msgCache.Add(index, m_msgQueue.AddLast(message));
 
                     return message;
                 }
@@ -398,13 +393,13 @@ namespace Rendario.Infra.LogReader
         /// </summary>
         public event EventHandler<ProgressEventArgs> RefreshProgress;
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_RefreshProgress(Object value0, ProgressEventArgs value1)
+        protected void raise_RefreshProgress(Object sender, ProgressEventArgs e)
         {
             // Copying the handler to a local means an unsubscribe between the check and the call
             // cannot leave a null delegate.
             EventHandler<ProgressEventArgs> handler = this.RefreshProgress;
             if (handler != null)
-                handler(value0, value1);
+                handler(sender, e);
         }
 
         /// <summary>
@@ -412,15 +407,12 @@ namespace Rendario.Infra.LogReader
         /// </summary>
         private LogFile FindLogFile(String fileName)
         {
-            LogFile logFile = null;
             String lowerCaseFileName = fileName.ToLower();
             
             StringComparer comparer = StringComparer.OrdinalIgnoreCase;
 
-            foreach (var each in m_fileIdToLogFiles.Values)
+            foreach (var logFile in m_fileIdToLogFiles.Values)
             {
-                logFile = each;
-
                 if (comparer.Equals(lowerCaseFileName, logFile.FileName))
                 {
                     return logFile;
