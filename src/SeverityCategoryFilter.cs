@@ -174,12 +174,12 @@ namespace Rendario.Infra.LogReader
             }
             set
             {
-                UInt32 dummy;
+                UInt32 current;
                 // Only severities given to the constructor can be changed; unknown IDs are
                 // ignored. Setting a value equal to the current one does not mark the filter as
                 // updated.
-                if(m_masks.TryGetValue(severityId, out dummy) == true
-                && value != dummy)
+                if(m_masks.TryGetValue(severityId, out current) == true
+                && value != current)
                 {
                     m_masks[severityId] = value;
                     m_updated = true;
@@ -328,10 +328,9 @@ namespace Rendario.Infra.LogReader
         /// </summary>
         protected override bool InternalEvaluate(LogMessage msg)
         {
-            DateTime msgDate = msg.DateTime;
             // The range is half-open: a message at exactly m_startDate matches, and one at exactly
             // m_endDate does not.
-            return m_startDate <= msgDate && msg.DateTime < m_endDate;
+            return m_startDate <= msg.DateTime && msg.DateTime < m_endDate;
         }
         #endregion
 
@@ -655,16 +654,12 @@ namespace Rendario.Infra.LogReader
                     // For a listed process, the message matches unless the process has a non-empty
                     // thread set that lacks this thread. An absent or empty set allows every
                     // thread.
-                    return !(null != tids && tids.Count > 0 && !tids.Contains(msg.ThreadID))
-                        ? true : false;
+                    return !(null != tids && tids.Count > 0 && !tids.Contains(msg.ThreadID));
                 }
                 // No pair entry for this process? Consult the other table then.
-                tids = null;
-                m_pidTids.TryGetValue(msg.ProcessID, out tids);
                 // For an unlisted process, only an explicit pid+tid pair in the table matches.
                 return m_pidTids.TryGetValue(msg.ProcessID, out tids)
-                    && null != tids && tids.Contains(msg.ThreadID)
-                                     ? true : false;
+                    && null != tids && tids.Contains(msg.ThreadID);
             }
             return false;
         }
@@ -685,7 +680,7 @@ namespace Rendario.Infra.LogReader
         override internal bool IsValid()
         {
             // At least one of the tables must be non-empty.
-            return m_pids.Count > 0 || m_pidTids.Count > 0 ? true : false;
+            return m_pids.Count > 0 || m_pidTids.Count > 0;
         }
         #endregion
 
