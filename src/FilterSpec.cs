@@ -120,11 +120,7 @@ namespace Rendario.Infra.LogReader
             LogFilter filter = null;
             if(logFile != null)
             {
-                LogFilter logFilter = null;
-                if (m_filters.TryGetValue(logFile.FileName, out logFilter))
-                {
-                    filter = logFilter;
-                }
+                m_filters.TryGetValue(logFile.FileName, out filter);
             }
             return filter;
         }
@@ -133,8 +129,7 @@ namespace Rendario.Infra.LogReader
         {
             foreach (KeyValuePair<string, LogFilter> pair in m_filters)
             {
-                LogFilter logFilter = pair.Value;
-                logFilter?.SetFilterApplied();
+                pair.Value?.SetFilterApplied();
             }
         }
     }
